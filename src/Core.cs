@@ -16,7 +16,7 @@ using System.Windows.Forms;
 using System.Xml;
 static class Core {
   public const string Portal = "https://device-portal.example/play/";
-  static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Connect Pro Player");
+  internal static readonly string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Connect Pro Player");
   public static void MigratePreferences() {
     var old = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuaradexConnectWindows");
     if (!Directory.Exists(old)) return;

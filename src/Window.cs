@@ -1263,6 +1263,7 @@ internal sealed class Window : Form {
 
     [STAThread]
     static int Main(string[] args) {
+        Core.MigratePreferences();
         Lang.Load();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
