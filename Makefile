@@ -1,8 +1,11 @@
 # Builds, tests and starts the player on Debian, where Windows Forms runs under Mono.
-DEBS := mono-complete xvfb xauth
+# libVLC 3.0.24, as the player's VLC-3.0.24 folder says, and gcc for the kernel32 stand-in.
+DEBS := mono-complete xvfb xauth libvlc5 vlc-plugin-base gcc libc6-dev
 EXE := bin/Debug/net48/Player.exe
 # Without a display the player and the tests run on a virtual one.
 SCREEN = $(if $(DISPLAY),,xvfb-run -a -s "-screen 0 1280x800x24")
+# No sound card here: ALSA's default device is its null plugin.
+export ALSA_CONFIG_PATH := $(CURDIR)/stubs/asound.conf
 
 .PHONY: deps build test run
 deps:

@@ -20,12 +20,12 @@ sealed class Loopback : IDisposable {
     public readonly string Url;
     public int Requests;
 
-    public Loopback(Func<HttpListenerContext, string> handler) : this(delegate(HttpListenerContext c) {
-        string text = handler(c);
+    public Loopback(Func<HttpListenerContext, string> handler) : this(c => Reply(c, handler(c))) { }
+    public static void Reply(HttpListenerContext c, string text) {
         if (text == null) { c.Response.StatusCode = 404; return; }
         byte[] body = Encoding.UTF8.GetBytes(text);
         c.Response.ContentLength64 = body.Length; c.Response.OutputStream.Write(body, 0, body.Length);
-    }) { }
+    }
     public Loopback(Action<HttpListenerContext> handler) {
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
         Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/"; probe.Stop();
@@ -53,10 +53,11 @@ static class Reach {
     /// <summary>
     /// Runs the WinForms message loop until the task ends.
     /// </summary>
-    public static void Wait(Task task) {
-        var limit = DateTime.UtcNow.AddSeconds(60);
-        while (!task.IsCompleted && DateTime.UtcNow < limit) { Application.DoEvents(); Thread.Sleep(10); }
-        Assert.True(task.IsCompleted); task.GetAwaiter().GetResult();
+    public static void Wait(Task task) { Until(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
+    public static void Until(Func<bool> done) {
+        var limit = DateTime.UtcNow.AddSeconds(30);
+        while (!done() && DateTime.UtcNow < limit) { Application.DoEvents(); Thread.Sleep(10); }
+        Assert.True(done());
     }
     /// <summary>
     /// Hands the next modal window, a message box included, to act while its loop runs.
