@@ -24,17 +24,17 @@ build: deps
 	dotnet build Player.csproj
 
 # The portal's names point at this machine, and its CA, made here once, is trusted by Mono: Debian's
-# update-ca-certificates hands it to cert-sync. Each CA gets a name of its own, since Mono's store
-# keeps an older certificate of the same name.
+# update-ca-certificates hands it to cert-sync. Each CA gets a name of its own, so that the CAs of
+# several checkouts stand side by side and Mono never keeps an older one in a newer one's place.
 portal: deps
 	dotnet build stubs/portal/Portal.csproj
 	grep -q "device-portal.example" /etc/hosts || echo "127.0.0.1 device-portal.example portal.example" >> /etc/hosts
-	if [ ! -f $(TLS)/server.crt ]; then mkdir -p $(TLS) && cd $(TLS) && \
-	  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Player portal stand-in CA $$(date +%s%N)" -keyout ca.key -out ca.crt && \
+	if [ ! -f $(TLS)/server.crt ]; then id=$$(date +%s%N) && mkdir -p $(TLS) && cd $(TLS) && \
+	  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Player portal stand-in CA $$id" -keyout ca.key -out ca.crt && \
 	  openssl req -newkey rsa:2048 -nodes -subj "/CN=device-portal.example" -keyout server.key -out server.csr && \
 	  echo "subjectAltName=DNS:device-portal.example,DNS:portal.example" > san.ext && \
 	  openssl x509 -req -in server.csr -CA ca.crt -CAkey ca.key -CAcreateserial -days 3650 -extfile san.ext -out server.crt && \
-	  cp ca.crt /usr/local/share/ca-certificates/player-portal-stand-in.crt && update-ca-certificates; fi
+	  cp ca.crt /usr/local/share/ca-certificates/player-portal-stand-in-$$id.crt && update-ca-certificates; fi
 
 # The tests keep their data in a folder of their own, not in the user's. The portal announces a
 # test setup as build 176.

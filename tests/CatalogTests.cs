@@ -1,4 +1,8 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Threading;
+using System.Windows.Forms;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -128,5 +132,41 @@ public class CatalogTests {
         Pins.Set("4821");
         Assert.False(Pins.Matches("0000"));
         Assert.True(Pins.Matches("4821"));
+    }
+
+    [Fact]
+    public void PreferencesAreCopiedFromTheOldFolderWithoutOverwritingNewOnes() {
+        string old = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuaradexConnectWindows");
+        Directory.CreateDirectory(old);
+        Core.Save("language", "en"); Core.Save("theme", "plum");
+        File.Move(Path.Combine(Core.dir, "language"), Path.Combine(old, "language"));
+        File.Copy(Path.Combine(Core.dir, "theme"), Path.Combine(old, "theme"));
+        Core.Save("theme", "dark");
+        Core.MigratePreferences();
+        Assert.Equal("en", Core.Read("language"));
+        Assert.Equal("dark", Core.Read("theme"));
+        Directory.Delete(old, true);
+        File.Delete(Path.Combine(Core.dir, "language"));
+    }
+
+    [Fact]
+    public void ArtworkArrivesOnceFromTheBackgroundAndAFailedLoadStaysEmpty() {
+        SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+        byte[] png;
+        using (var picture = new Bitmap(3, 2)) using (var buffer = new MemoryStream()) { picture.Save(buffer, ImageFormat.Png); png = buffer.ToArray(); }
+        using (var server = new Loopback(c => { if (c.Request.Url.AbsolutePath == "/a.png") c.Response.OutputStream.Write(png, 0, png.Length); else c.Response.StatusCode = 404; })) {
+            int arrivals = 0;
+            using (var art = new ArtworkStore(() => arrivals++)) {
+                Assert.Null(art.Get(null));
+                Assert.Null(art.Get("file:///etc/hosts"));
+                Assert.Null(art.Get(server.Url + "a.png"));
+                Assert.Null(art.Get(server.Url + "missing.png"));
+                Reach.Until(() => art.Get(server.Url + "a.png") != null);
+                Assert.Equal(3, art.Get(server.Url + "a.png").Width);
+                Assert.Null(art.Get(server.Url + "missing.png"));
+                Assert.Equal(1, arrivals);
+                Assert.Equal(2, server.Requests);
+            }
+        }
     }
 }

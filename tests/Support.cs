@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -59,6 +60,7 @@ static class Reach {
         while (!done() && DateTime.UtcNow < limit) { Application.DoEvents(); Thread.Sleep(10); }
         Assert.True(done());
     }
+    public static IEnumerable<T> Find<T>(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Find<Control>(c))).OfType<T>(); }
     /// <summary>
     /// Hands the next modal window, a message box included, to act while its loop runs.
     /// </summary>

@@ -43,4 +43,67 @@ public class WindowTests {
             Assert.Equal(new[] { "Film B" }, Visible(window));
         }
     }
+
+    static void EnterPin(Form dialog, string pin) {
+        dialog.Controls.OfType<TextBox>().Single().Text = pin;
+        dialog.Controls.OfType<Button>().Single().PerformClick();
+    }
+
+    [Fact]
+    public void LockedTileOpensOnlyWithTheParentalPin() {
+        Pins.Set("1234");
+        using (var server = new Loopback(CatalogTests.Xtream))
+        using (var window = Holding(server)) {
+            Reach.Call(window, "Browse", "Film");
+            var gallery = Reach.Get<Gallery>(window, "gallery");
+            Reach.Answer(dialog => EnterPin(dialog, "1234"));
+            Reach.Call(window, "LockSelection");
+            Assert.True(gallery.Locked(gallery.Current));
+            string note = null;
+            Reach.Answer(dialog => { EnterPin(dialog, "0000"); note = dialog.Controls.OfType<Label>().Single().Text; dialog.Close(); });
+            Reach.Wait((Task)Reach.Call(window, "Open", false));
+            Assert.Equal(Lang.Get("Yanlış PIN"), note);
+            Assert.Null(Reach.Get<Item>(window, "playing"));
+        }
+    }
+
+    [Fact]
+    public void LapsedLicenceClearsTheCatalog() {
+        using (var server = new Loopback(CatalogTests.Xtream))
+        using (var window = Holding(server)) {
+            Reach.Call(window, "Browse", "Canlı");
+            Assert.Equal(new[] { "News One" }, Visible(window));
+            Core.Until = DateTime.UtcNow;
+            Reach.Until(() => Reach.Get<Playlist>(window, "active") == null);
+            Assert.Empty(Visible(window));
+            Assert.Equal(Lang.Get("Lisans süresi doldu."), Reach.Get<Label>(window, "state").Text);
+        }
+    }
+
+    [Fact]
+    public void AccountDialogShowsVersionMacAndKey() {
+        Core.Mac = "02:A1:B2:C3:D4:E5"; Core.Key = "ABCDE12";
+        using (var window = new Window()) {
+            string text = null;
+            Reach.Answer(dialog => { text = Reach.Find<TextBox>(dialog).Single().Text; dialog.Close(); });
+            Reach.Call(window, "AccountDialog", false);
+            Assert.Contains("Connect Pro Player v1.0.175", text);
+            Assert.Contains("MAC · 02:A1:B2:C3:D4:E5", text);
+            Assert.Contains("Key · ABCDE12", text);
+        }
+    }
+
+    [Fact]
+    public void SavedLanguageChangeRebuildsTheWindow() {
+        using (var window = new Window()) {
+            Reach.Answer(dialog => {
+                Reach.Find<ComboBox>(dialog).First().SelectedIndex = 1;
+                Reach.Find<Button>(dialog).Single(b => b.Text == Lang.Get("Kaydet")).PerformClick();
+            });
+            Reach.Call(window, "Settings");
+            Assert.Equal("en", Core.Read("language"));
+            Assert.True((bool)typeof(Window).GetField("reopen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+            Lang.Set("de");
+        }
+    }
 }
