@@ -24,8 +24,7 @@ public class CatalogTests {
         case "get_series": return "[{\"series_id\":31,\"name\":\"Show\",\"category_id\":\"3\",\"cover\":\"cover.jpg\"}]";
         case "get_series_info": return c.Request.QueryString["series_id"] != "31" ? null : "{\"info\":{\"plot\":\"A show\"},\"episodes\":{\"2\":[{\"id\":\"302\",\"episode_num\":\"1\",\"title\":\"Back\"}],"
             + "\"1\":[{\"id\":\"303\",\"episode_num\":\"2\",\"title\":\"Next\",\"container_extension\":\"mkv\"},{\"id\":\"301\",\"episode_num\":\"1\",\"title\":\"Pilot\"}]}}";
-        case "get_short_epg": return c.Request.QueryString["stream_id"] != "11" ? null : "{\"epg_listings\":[{\"start_timestamp\":\"" + (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds
-            + "\",\"title\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Morning News")) + "\"},{\"start\":\"2030-01-01 20:15:00\",\"title\":\"Plain\"}]}";
+        case "get_short_epg": return c.Request.QueryString["stream_id"] != "11" ? null : "{\"epg_listings\":[{\"start_timestamp\":\"1893456000\",\"title\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes("Morning News")) + "\"},{\"start\":\"2030-01-01 20:15:00\",\"title\":\"Plain\"}]}";
         case null: return "{\"user_info\":{\"exp_date\":\"1900000000\",\"subscription_name\":\"Gold\"}}";
         }
         return null;
@@ -92,15 +91,16 @@ public class CatalogTests {
     public void GuidesListXtreamShortEpgAndCurrentXmltvProgrammes() {
         using (var server = new Loopback(Xtream)) {
             string[] lines = Core.Guide(Account(server), new Item { StreamId = "11" }).Split(new[] { Environment.NewLine }, StringSplitOptions.None);
-            Assert.Equal(new[] { DateTime.Now.ToString("HH:mm") + "   Morning News", "20:15   Plain" }, lines);
+            Assert.Equal(new[] { new DateTime(2030, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToLocalTime().ToString("HH:mm") + "   Morning News", "20:15   Plain" }, lines);
         }
-        Func<int, string> at = hours => DateTime.UtcNow.AddHours(hours).ToString("yyyyMMddHHmmss") + " +0000";
+        DateTime now = DateTime.UtcNow;
+        Func<int, string> at = hours => now.AddHours(hours).ToString("yyyyMMddHHmmss") + " +0000";
         string guide = "<?xml version=\"1.0\"?><tv><programme channel=\"one\" start=\"" + at(-3) + "\" stop=\"" + at(-2) + "\"><title>Gone</title></programme>"
             + "<programme channel=\"one\" start=\"" + at(-1) + "\" stop=\"" + at(1) + "\"><title>Now On</title></programme>"
             + "<programme channel=\"two\" start=\"" + at(-1) + "\" stop=\"" + at(1) + "\"><title>Elsewhere</title></programme></tv>";
         using (var server = new Loopback(c => guide)) {
             var channel = new Item { GuideId = "one", GuideUrl = server.Url + "guide.xml" };
-            Assert.Equal(DateTime.Now.AddHours(-1).ToString("HH:mm") + "   Now On", Core.Guide(new Playlist { Type = "m3u" }, channel));
+            Assert.Equal(now.AddHours(-1).ToLocalTime().ToString("HH:mm") + "   Now On", Core.Guide(new Playlist { Type = "m3u" }, channel));
         }
     }
 
