@@ -64,7 +64,7 @@ internal sealed class Gallery : Control {
         ScrollTo(Offset);
     }
     void ScrollTo(int value) { bar.Value = Math.Max(0, Math.Min(bar.Maximum - bar.LargeChange + 1, value)); Invalidate(); }
-    protected override void OnResize(EventArgs e) { base.OnResize(e); if (bar != null) Arrange(); }
+    protected override void OnResize(EventArgs e) { base.OnResize(e); Arrange(); }
     protected override bool IsInputKey(Keys key) {
         switch (key & Keys.KeyCode) {
         case Keys.Left: case Keys.Right: case Keys.Up: case Keys.Down: case Keys.PageUp: case Keys.PageDown: case Keys.Home: case Keys.End: case Keys.Return: return true;
