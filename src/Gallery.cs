@@ -108,9 +108,9 @@ internal sealed class Gallery : Control {
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
         g.Clear(BackColor);
-        for (int i = 0; i < items.Count; i++) {
+        // Painting starts at the first row in view, so a long list costs no more than a short one.
+        for (int i = Math.Max(0, (Offset - Gap) / (Tile.Height + Gap)) * Columns; i < items.Count; i++) {
             Rectangle tile = TileBounds(i);
-            if (tile.Bottom < 0) continue;
             if (tile.Top > ClientSize.Height) break;
             Item item = items[i];
             using (var back = new SolidBrush(i == selected ? Accent : TileColor)) g.FillRectangle(back, tile);
