@@ -2,7 +2,7 @@
 SHELL := /bin/bash
 # libVLC 3.0.24, as the player's VLC-3.0.24 folder says, gcc for the kernel32 stand-in, and what
 # the portal stand-in's certificates need.
-DEBS := mono-complete ca-certificates-mono xvfb xauth libvlc5 vlc-plugin-base gcc libc6-dev openssl
+DEBS := mono-complete ca-certificates-mono xvfb xauth libvlc5 vlc-plugin-base vlc-plugin-video-output gcc libc6-dev openssl
 EXE := bin/Debug/net48/Player.exe
 # Without a display the player and the tests run on a virtual one.
 SCREEN = $(if $(DISPLAY),,xvfb-run -a -s "-screen 0 1280x800x24")

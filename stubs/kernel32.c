@@ -1,5 +1,9 @@
 /* Stand-in for the two kernel32 calls that EmbeddedPlayer makes, for Mono off Windows:
-   LoadLibraryEx loads a library by its UTF-16 path with dlopen, FreeLibrary closes it. */
+   LoadLibraryEx loads a library by its UTF-16 path with dlopen, FreeLibrary closes it.
+   It also holds libvlc_media_player_set_hwnd, which App.config maps here: off Windows libVLC takes
+   no HWND, and a control's Handle under Mono is its X window, which libVLC takes through
+   libvlc_media_player_set_xwindow. */
+#define _GNU_SOURCE
 #include <dlfcn.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -25,3 +29,9 @@ void *LoadLibraryEx(const uint16_t *file, void *reserved, int flags) {
 }
 
 int FreeLibrary(void *module) { return dlclose(module) == 0; }
+
+/* libvlc is loaded by LoadLibraryEx with RTLD_GLOBAL, so its call is looked up only when needed. */
+void libvlc_media_player_set_hwnd(void *player, void *hwnd) {
+    void (*set_xwindow)(void *, uint32_t) = (void (*)(void *, uint32_t))dlsym(RTLD_DEFAULT, "libvlc_media_player_set_xwindow");
+    if (set_xwindow) set_xwindow(player, (uint32_t)(uintptr_t)hwnd);
+}

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -24,15 +26,28 @@ public class PlaybackTests {
         return stream.ToArray();
     }
     /// <summary>
-    /// Serves the tone with byte ranges, as a media server does.
+    /// Twenty seconds of a red 64x48 picture as raw YUV4MPEG2 video, 5 frames a second.
     /// </summary>
-    static void Serve(HttpListenerContext c) {
+    static byte[] Red() {
+        var stream = new MemoryStream(); var w = new BinaryWriter(stream);
+        w.Write(Encoding.ASCII.GetBytes("YUV4MPEG2 W64 H48 F5:1 Ip A1:1 C420jpeg\n"));
+        for (int frame = 0; frame < 100; frame++) {
+            w.Write(Encoding.ASCII.GetBytes("FRAME\n"));
+            w.Write(Enumerable.Repeat((byte)76, 64 * 48).ToArray()); w.Write(Enumerable.Repeat((byte)85, 32 * 24).ToArray()); w.Write(Enumerable.Repeat((byte)255, 32 * 24).ToArray());
+        }
+        return stream.ToArray();
+    }
+    /// <summary>
+    /// Serves the media with byte ranges, as a media server does.
+    /// </summary>
+    static void Serve(HttpListenerContext c) { Serve(c, Wav); }
+    static void Serve(HttpListenerContext c, byte[] media) {
         var m = Regex.Match(c.Request.Headers["Range"] ?? "", @"bytes=(\d+)-(\d*)");
-        int from = m.Success ? int.Parse(m.Groups[1].Value) : 0, to = m.Success && m.Groups[2].Value != "" ? int.Parse(m.Groups[2].Value) : Wav.Length - 1;
-        c.Response.ContentType = "audio/wav"; c.Response.AddHeader("Accept-Ranges", "bytes");
-        if (m.Success) { c.Response.StatusCode = 206; c.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + Wav.Length); }
+        int from = m.Success ? int.Parse(m.Groups[1].Value) : 0, to = m.Success && m.Groups[2].Value != "" ? int.Parse(m.Groups[2].Value) : media.Length - 1;
+        c.Response.AddHeader("Accept-Ranges", "bytes");
+        if (m.Success) { c.Response.StatusCode = 206; c.Response.AddHeader("Content-Range", "bytes " + from + "-" + to + "/" + media.Length); }
         c.Response.ContentLength64 = to - from + 1;
-        c.Response.OutputStream.Write(Wav, from, to - from + 1);
+        c.Response.OutputStream.Write(media, from, to - from + 1);
     }
 
     [Fact]
@@ -68,6 +83,25 @@ public class PlaybackTests {
             Reach.Wait((Task)Reach.Call(window, "Open", false));
             Assert.True(asked);
             Assert.False(player.Active);
+        }
+    }
+
+    [Fact]
+    public void VideoDrawsIntoTheHostPanel() {
+        byte[] red = Red();
+        using (var server = new Loopback(c => Serve(c, red)))
+        using (var player = new EmbeddedPlayer())
+        using (var host = new Form { Width = 320, Height = 240 })
+        using (var shot = new Bitmap(1, 1))
+        using (var screen = Graphics.FromImage(shot)) {
+            var video = new Panel { Dock = DockStyle.Fill, BackColor = Color.Black };
+            host.Controls.Add(video); host.Show();
+            Assert.True(player.Play(server.Url + "red.y4m", video.Handle, false));
+            Reach.Until(() => {
+                screen.CopyFromScreen(video.PointToScreen(new Point(video.Width / 2, video.Height / 2)), Point.Empty, shot.Size);
+                Color centre = shot.GetPixel(0, 0);
+                return centre.R > 200 && centre.G < 60 && centre.B < 60;
+            });
         }
     }
 }
