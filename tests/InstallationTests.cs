@@ -23,7 +23,7 @@ public class InstallationTests : IDisposable {
         ZipFile.CreateFromDirectory(content, zip);
         return zip;
     }
-    static string Sha(string file) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant(); }
+    internal static string Sha(string file) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant(); }
     static int Run(params string[] args) {
         // Every refusal is shown in a message box, which is closed here.
         Reach.Answer(box => box.Close());

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 /// <summary>
@@ -28,11 +27,10 @@ public class PortalTests {
         Assert.Equal(true, announcement["active"]);
         string url = Core.Str(announcement, "url"), hash = Core.Str(announcement, "sha256");
         string file = (string)Reach.Call(typeof(Window), "DownloadUpdate", url, hash, 176);
-        Assert.Equal(hash, Sha(file));
+        Assert.Equal(hash, InstallationTests.Sha(file));
         Assert.Equal("MZ", File.ReadAllText(file).Substring(0, 2));
         var wrong = Assert.Throws<System.Reflection.TargetInvocationException>(() => Reach.Call(typeof(Window), "DownloadUpdate", url, new string('a', 64), 176));
         Assert.IsType<InvalidDataException>(wrong.InnerException);
         Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)));
     }
-    static string Sha(string file) { using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant(); }
 }
