@@ -310,8 +310,8 @@ internal sealed class Window : Form {
             .OrderBy(delegate(IGrouping<string, Item> g) { int number; return int.TryParse(g.Key, out number) ? number : int.MaxValue; })
             .Select(delegate(IGrouping<string, Item> g) {
                 // Season cards borrow the parent series' group, art and description so the grid
-                // and preview stay filled.
-                return new Item { SeasonCard = true, Season = g.Key, Kind = "Dizi", Name = T("Sezon") + " " + g.Key, Group = selected.Group, Art = selected.Art, Description = selected.Description };
+                // and preview stay filled, and its id so that Id tells seasons of two series apart.
+                return new Item { SeasonCard = true, StreamId = Id(selected), Season = g.Key, Kind = "Dizi", Name = T("Sezon") + " " + g.Key, Group = selected.Group, Art = selected.Art, Description = selected.Description };
             }).ToList();
         query = ""; ResetGroups();
     }
@@ -1144,9 +1144,10 @@ internal sealed class Window : Form {
         PositionDeck();
     }
     /// <summary>
-    /// Leaving a live channel only exits full screen; leaving on-demand media stops it.
+    /// Leaving a live channel only exits full screen, where the text area shows its guide again;
+    /// leaving on-demand media stops it.
     /// </summary>
-    void BackFromPlayer() { if (playing != null && playing.Kind == "Canlı") SetDisplay(false); else StopPlayer(); }
+    void BackFromPlayer() { if (playing != null && playing.Kind == "Canlı") { SetDisplay(false); Preview(); } else StopPlayer(); }
     static string Stamp(long ms) { return TimeSpan.FromMilliseconds(Math.Max(0, ms)).ToString("hh\\:mm\\:ss"); }
     void UpdatePlayback() {
         if (!livePlayer.Active) return;
@@ -1174,6 +1175,8 @@ internal sealed class Window : Form {
         mediaTimer.Stop(); livePlayer.Stop(); deck.Hide();
         if (fullScreen) SetDisplay(false);
         playing = null; volumeApplied = false; scrubbing = false;
+        // The text area goes back from the guide to the selected item.
+        Preview();
     }
 
     void ClearCatalog() {
@@ -1194,9 +1197,10 @@ internal sealed class Window : Form {
         Filter();
     }
     /// <summary>
-    /// Season cards are keyed by season, series by series id, everything else by its link.
+    /// Season cards are keyed by their series and season, series by series id, everything else by
+    /// its link.
     /// </summary>
-    static string Id(Item i) { return i.SeasonCard ? "season:" + i.Season : i.Series != null ? "series:" + i.Series : i.Link; }
+    static string Id(Item i) { return i.SeasonCard ? "season:" + i.StreamId + "|" + i.Season : i.Series != null ? "series:" + i.Series : i.Link; }
     void Filter() {
         int index = groups.SelectedIndex;
         int favIndex = episodes == null ? 2 : 1;

@@ -72,16 +72,18 @@ public class CatalogTests {
 
     [Fact]
     public void M3uListGroupsSeriesEpisodesAndKeepsChannelsAndFilms() {
-        const string list = "#EXTM3U url-tvg=\"guide.xml\"\n#EXTINF:-1 tvg-id=\"one\" tvg-logo=\"one.png\" group-title=\"News\",News One\nlive/one.ts\n"
+        const string list = "#EXTM3U url-tvg=\"guide.xml\"\n#EXTINF:-1 tvg-id=\"one\" tvg-logo=\"one.png\" group-title=\"News\",News One\nlive/one.ts\nlive/two.ts\n"
             + "#EXTINF:-1 group-title=\"Shows\",Show S01E01\nseries/show-101.mp4\n#EXTINF:-1 group-title=\"Shows\",Show S01E02\nseries/show-102.mp4\n"
             + "#EXTINF:-1 group-title=\"Shows\",Show 2x01\nseries/show-201.mp4\n#EXTINF:-1,Film A\nmovie/a.mp4\n";
         using (var server = new Loopback(c => c.Request.Url.AbsolutePath == "/list.m3u" ? list : null)) {
             var p = new Playlist { Type = "m3u", Url = server.Url + "list.m3u" };
             var items = Core.Catalog(p, true);
-            Assert.Equal(new[] { "News One|News|Canlı", "Show|Shows|Dizi", "Film A|Diğer|Film" }, items.Select(i => i.Name + "|" + i.Group + "|" + i.Kind));
+            Assert.Equal(new[] { "News One|News|Canlı", "two.ts|Diğer|Canlı", "Show|Shows|Dizi", "Film A|Diğer|Film" }, items.Select(i => i.Name + "|" + i.Group + "|" + i.Kind));
             Assert.Equal(server.Url + "guide.xml", items[0].GuideUrl);
             Assert.Equal(server.Url + "one.png", items[0].Logo);
-            var episodes = Core.Episodes(p, items[1]);
+            // A bare address takes nothing from the entry before it, its guide channel included.
+            Assert.Null(items[1].GuideId);
+            var episodes = Core.Episodes(p, items[2]);
             Assert.Equal(new[] { "1", "1", "2" }, episodes.Select(e => e.Season));
             Assert.Equal(server.Url + "series/show-201.mp4", episodes[2].Link);
         }

@@ -87,6 +87,22 @@ public class PlaybackTests {
     }
 
     [Fact]
+    public void LiveChannelShowsItsGuideInTheWindowUntilStopped() {
+        using (var server = new Loopback(c => { if (c.Request.Url.AbsolutePath.StartsWith("/live/")) Serve(c); else Loopback.Reply(c, CatalogTests.Xtream(c)); }))
+        using (var window = WindowTests.Holding(server)) {
+            Reach.Call(window, "Browse", "Canlı");
+            var synopsis = Reach.Get<Label>(window, "synopsis");
+            // Opened full screen, the guide arrives behind the picture and shows once back in the window.
+            Reach.Wait((Task)Reach.Call(window, "Open", true));
+            Reach.Until(() => Reach.Get<string>(window, "guideText") != "");
+            Reach.Call(window, "BackFromPlayer");
+            Assert.Contains("Morning News", synopsis.Text);
+            Reach.Call(window, "StopPlayer");
+            Assert.Equal("", synopsis.Text);
+        }
+    }
+
+    [Fact]
     public void VideoDrawsIntoTheHostPanel() {
         byte[] red = Red();
         using (var server = new Loopback(c => Serve(c, red)))

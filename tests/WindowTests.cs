@@ -10,11 +10,11 @@ public class WindowTests {
     /// A window with the test's Xtream catalog loaded through the player's own LoadCatalog, behind
     /// the licence.
     /// </summary>
-    internal static Window Holding(Loopback server) {
+    internal static Window Holding(Loopback server, Playlist list = null) {
         Core.Until = DateTime.MaxValue;
         var window = new Window();
         var lists = Reach.Get<ComboBox>(window, "playlists");
-        lists.Items.Add(CatalogTests.Account(server)); lists.SelectedIndex = 0;
+        lists.Items.Add(list ?? CatalogTests.Account(server)); lists.SelectedIndex = 0;
         Reach.Wait((Task)Reach.Call(window, "LoadCatalog", true));
         return window;
     }
@@ -41,6 +41,24 @@ public class WindowTests {
             Assert.True(gallery.Starred(gallery.Current));
             groups.SelectedIndex = 2;
             Assert.Equal(new[] { "Film B" }, Visible(window));
+        }
+    }
+
+    [Fact]
+    public void StarredSeasonStaysWithItsOwnSeries() {
+        const string list = "#EXTM3U\n#EXTINF:-1,Show S01E01\nseries/show-101.mp4\n#EXTINF:-1,Other S01E01\nseries/other-101.mp4\n";
+        using (var server = new Loopback(c => list))
+        using (var window = Holding(server, new Playlist { Type = "m3u", Url = server.Url + "list.m3u" })) {
+            Reach.Call(window, "Browse", "Dizi");
+            var gallery = Reach.Get<Gallery>(window, "gallery");
+            Reach.Wait((Task)Reach.Call(window, "Open", false));
+            Reach.Call(window, "Toggle");
+            Assert.True(gallery.Starred(gallery.Current));
+            Reach.Call(window, "Up");
+            gallery.SelectAt(1);
+            Reach.Wait((Task)Reach.Call(window, "Open", false));
+            Assert.Equal("Other", Reach.Get<string>(window, "seriesTitle"));
+            Assert.False(gallery.Starred(gallery.Current));
         }
     }
 
