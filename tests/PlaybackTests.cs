@@ -41,6 +41,12 @@ public class PlaybackTests {
     /// Serves the media with byte ranges, as a media server does.
     /// </summary>
     static void Serve(HttpListenerContext c) { Serve(c, Wav); }
+    /// <summary>
+    /// The test's Xtream server, with the tone as every film and channel.
+    /// </summary>
+    static void Provider(HttpListenerContext c) {
+        if (Regex.IsMatch(c.Request.Url.AbsolutePath, "^/(movie|live)/")) Serve(c); else Loopback.Reply(c, CatalogTests.Xtream(c));
+    }
     static void Serve(HttpListenerContext c, byte[] media) {
         var m = Regex.Match(c.Request.Headers["Range"] ?? "", @"bytes=(\d+)-(\d*)");
         int from = m.Success ? int.Parse(m.Groups[1].Value) : 0, to = m.Success && m.Groups[2].Value != "" ? int.Parse(m.Groups[2].Value) : media.Length - 1;
@@ -69,7 +75,7 @@ public class PlaybackTests {
 
     [Fact]
     public void StoppedFilmKeepsItsPositionSoTheNextOpenOffersToResume() {
-        using (var server = new Loopback(c => { if (c.Request.Url.AbsolutePath.StartsWith("/movie/")) Serve(c); else Loopback.Reply(c, CatalogTests.Xtream(c)); }))
+        using (var server = new Loopback(Provider))
         using (var window = WindowTests.Holding(server)) {
             Reach.Call(window, "Browse", "Film");
             Reach.Wait((Task)Reach.Call(window, "Open", false));
@@ -88,7 +94,7 @@ public class PlaybackTests {
 
     [Fact]
     public void LiveChannelShowsItsGuideInTheWindowUntilStopped() {
-        using (var server = new Loopback(c => { if (c.Request.Url.AbsolutePath.StartsWith("/live/")) Serve(c); else Loopback.Reply(c, CatalogTests.Xtream(c)); }))
+        using (var server = new Loopback(Provider))
         using (var window = WindowTests.Holding(server)) {
             Reach.Call(window, "Browse", "Canlı");
             var synopsis = Reach.Get<Label>(window, "synopsis");
