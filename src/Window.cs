@@ -45,7 +45,7 @@ internal sealed class Window : Form {
     readonly FlowLayoutPanel nav = new FlowLayoutPanel(), controls = new FlowLayoutPanel();
     readonly PictureBox preview = new PictureBox(), logo = new PictureBox();
     readonly Panel video = new Panel();
-    readonly EmbeddedPlayer livePlayer = new EmbeddedPlayer();
+    readonly EmbeddedPlayer player = new EmbeddedPlayer();
     readonly Label state = new Label(), device = new Label(), expiry = new Label(), caption = new Label();
     readonly Image brand = Assets.Icon("brand", 96);
     List<Item> catalog = new List<Item>();
@@ -229,10 +229,10 @@ internal sealed class Window : Form {
         Shown += async delegate { ShowHome(); await RefreshDevice(false); if (!IsDisposed) await CheckWindowsUpdate(); };
         // The player is stopped before it is disposed so the final watch position is sampled and
         // saved.
-        FormClosing += delegate { summaryDelay.Stop(); StopPlayer(); livePlayer.Dispose(); art.Dispose(); };
+        FormClosing += delegate { summaryDelay.Stop(); StopPlayer(); player.Dispose(); art.Dispose(); };
         KeyDown += delegate(object s, KeyEventArgs e) {
             if (fullScreen && e.KeyCode == Keys.Escape) { BackFromPlayer(); e.Handled = true; e.SuppressKeyPress = true; }
-            else if (fullScreen && e.KeyCode == Keys.Space) { livePlayer.Pause(); e.SuppressKeyPress = true; }
+            else if (fullScreen && e.KeyCode == Keys.Space) { player.Pause(); e.SuppressKeyPress = true; }
             else if (e.KeyCode == Keys.Escape && browser.Visible) { if (episodes != null) Up(); else ShowHome(); e.Handled = true; }
         };
         Timer timer = new Timer { Interval = 1000 };
@@ -580,11 +580,11 @@ internal sealed class Window : Form {
     /// navigation before KeyDown.
     /// </summary>
     protected override bool ProcessCmdKey(ref Message msg, Keys key) {
-        if (playing != null && livePlayer.Active) {
+        if (playing != null && player.Active) {
             if (playing.Kind != "Canlı" && (key == Keys.Left || key == Keys.Right)) {
                 // Left and right seek 10 s back or forward in on-demand media; live streams are
                 // not seeked.
-                livePlayer.Seek(livePlayer.Time + (key == Keys.Left ? -10000 : 10000)); WakeTransport(); return true;
+                player.Seek(player.Time + (key == Keys.Left ? -10000 : 10000)); WakeTransport(); return true;
             }
             if (fullScreen && playing.Kind == "Canlı" && (key == Keys.Up || key == Keys.Down)) {
                 // In full-screen live playback, Down moves to the next channel and Up to the
@@ -703,15 +703,15 @@ internal sealed class Window : Form {
         }
         wasPlaying = running;
         if (playing.Kind != "Canlı" && (running || stateCode == 4)) {
-            long time = livePlayer.Time;
+            long time = player.Time;
             // The resume seek is sent once, when the stream is seekable and its length is known,
             // clamped to 1 s before the end. The target is cleared once playback is within 3 s of
             // it.
             if (pendingResume > 0) {
                 if (resumeSent && Math.Abs(time - pendingResume) < 3000) pendingResume = 0;
-                else if (!resumeSent && livePlayer.Seekable && livePlayer.Length > 0) {
-                    pendingResume = Math.Min(pendingResume, Math.Max(0L, livePlayer.Length - 1000));
-                    livePlayer.Seek(pendingResume);
+                else if (!resumeSent && player.Seekable && player.Length > 0) {
+                    pendingResume = Math.Min(pendingResume, Math.Max(0L, player.Length - 1000));
+                    player.Seek(pendingResume);
                     resumeSent = true;
                 }
             } else if (time > 0) watching.Position = time;
@@ -721,8 +721,8 @@ internal sealed class Window : Form {
     }
     void FinishTracking() {
         if (watching == null) return;
-        if (livePlayer.Active) {
-            int playback = livePlayer.State;
+        if (player.Active) {
+            int playback = player.State;
             SampleHistory(playback);
             // A finished title is reset to 0 so the next open does not offer a resume.
             if (playback == 6) watching.Position = 0;
@@ -1087,18 +1087,18 @@ internal sealed class Window : Form {
         transport.BackColor = Color.FromArgb(34, 24, 32); transport.Dock = DockStyle.Bottom; transport.Height = 46;
         transport.WrapContents = false; transport.AutoScroll = true;
         deck.Controls.Add(transport);
-        pause = ButtonFor(Lang.Get("Duraklat"), delegate { livePlayer.Pause(); });
+        pause = ButtonFor(Lang.Get("Duraklat"), delegate { player.Pause(); });
         transport.Controls.Add(pause);
         transport.Controls.Add(ButtonFor(Lang.Get("Durdur"), delegate { StopPlayer(); }));
         expand = ButtonFor(Lang.Get("Tam ekran"), delegate { if (fullScreen) BackFromPlayer(); else SetDisplay(true); });
         transport.Controls.Add(expand);
-        audioTrack = ButtonFor(Lang.Get("Ses dili"), delegate { livePlayer.TrackMenu(audioTrack, true); });
+        audioTrack = ButtonFor(Lang.Get("Ses dili"), delegate { player.TrackMenu(audioTrack, true); });
         transport.Controls.Add(audioTrack);
-        subtitle = ButtonFor(Lang.Get("Altyazı"), delegate { livePlayer.TrackMenu(subtitle, false); });
+        subtitle = ButtonFor(Lang.Get("Altyazı"), delegate { player.TrackMenu(subtitle, false); });
         transport.Controls.Add(subtitle);
         volume.Minimum = 0; volume.Maximum = 100; volume.Value = 85; volume.TickStyle = TickStyle.None; volume.Width = 85;
         volume.AccessibleName = Lang.Get("Ses");
-        volume.Scroll += delegate { livePlayer.Volume(volume.Value); };
+        volume.Scroll += delegate { player.Volume(volume.Value); };
         transport.Controls.Add(volume);
         clock.AutoSize = true; clock.Margin = new Padding(8, 10, 3, 0);
         transport.Controls.Add(clock);
@@ -1108,8 +1108,8 @@ internal sealed class Window : Form {
         scrub.MouseDown += delegate { scrubbing = true; };
         // The scrub bar holds thousandths of the length, e.g. value 250 on a 3,600,000 ms title
         // seeks to 900,000 ms.
-        scrub.MouseUp += delegate { scrubbing = false; livePlayer.Seek(livePlayer.Length * scrub.Value / 1000); };
-        scrub.KeyUp += delegate { livePlayer.Seek(livePlayer.Length * scrub.Value / 1000); };
+        scrub.MouseUp += delegate { scrubbing = false; player.Seek(player.Length * scrub.Value / 1000); };
+        scrub.KeyUp += delegate { player.Seek(player.Length * scrub.Value / 1000); };
         deck.Controls.Add(scrub);
         // Keeps the scrub bar and transport above the video panel.
         scrub.BringToFront(); transport.BringToFront();
@@ -1150,19 +1150,19 @@ internal sealed class Window : Form {
     void BackFromPlayer() { if (playing != null && playing.Kind == "Canlı") { SetDisplay(false); Preview(); } else StopPlayer(); }
     static string Stamp(long ms) { return TimeSpan.FromMilliseconds(Math.Max(0, ms)).ToString("hh\\:mm\\:ss"); }
     void UpdatePlayback() {
-        if (!livePlayer.Active) return;
+        if (!player.Active) return;
         UpdateTransport();
-        int playback = livePlayer.State;
+        int playback = player.State;
         SampleHistory(playback);
         // 7 means the stream failed and 6 means it ended.
         if (playback == 7 || playback == 6) { StopPlayer(); state.Text = playback == 7 ? Lang.Get("Yayın açılamadı.") : Lang.Get("Oynatma tamamlandı."); return; }
         // The slider volume is applied once, on the first playing state of each stream; StopPlayer
         // clears the flag.
-        if (playback == 3 && !volumeApplied) { livePlayer.Volume(volume.Value); volumeApplied = true; }
+        if (playback == 3 && !volumeApplied) { player.Volume(volume.Value); volumeApplied = true; }
         pause.Text = playback == 4 ? Lang.Get("Devam") : Lang.Get("Duraklat");
         if (playing.Kind == "Canlı") { if (!fullScreen && DateTime.UtcNow >= guideRefresh) LoadGuide(active, playing); return; }
-        long length = livePlayer.Length, current = livePlayer.Time;
-        scrub.Enabled = livePlayer.Seekable && length > 0;
+        long length = player.Length, current = player.Time;
+        scrub.Enabled = player.Seekable && length > 0;
         // Multiplying before dividing keeps long precision, e.g. 1,800,000 ms of 3,600,000 ms
         // gives 500.
         if (!scrubbing && length > 0) scrub.Value = (int)Math.Min(1000, Math.Max(0, 1000 * current / length));
@@ -1172,7 +1172,7 @@ internal sealed class Window : Form {
         // Tracking finishes first, while the player is still active, so the last position is
         // sampled.
         FinishTracking(); guideGeneration++; guideText = "";
-        mediaTimer.Stop(); livePlayer.Stop(); deck.Hide();
+        mediaTimer.Stop(); player.Stop(); deck.Hide();
         if (fullScreen) SetDisplay(false);
         playing = null; volumeApplied = false; scrubbing = false;
         // The text area goes back from the guide to the selected item.
@@ -1246,14 +1246,14 @@ internal sealed class Window : Form {
             bool live = item.Kind == "Canlı";
             // Reopening the playing title only switches to full screen, always for on-demand media
             // and for live only when asked.
-            if (playing != null && playing.Link == item.Link && livePlayer.Active) { if (full || !live) SetDisplay(true); return; }
+            if (playing != null && playing.Link == item.Link && player.Active) { if (full || !live) SetDisplay(true); return; }
             long start;
             // The resume question is modal; the playlist and license are checked again after it.
             if (!ChoosePosition(item, out start) || !ReferenceEquals(active, owner) || DateTime.UtcNow >= Core.Until) return;
             // CreateControl makes sure the video panel has a window handle before it is given to
             // the player.
             StopPlayer(); playing = item; deck.Show(); deck.BringToFront(); SetDisplay(full || !live); video.Show(); video.CreateControl();
-            if (!livePlayer.Play(url, video.Handle, live)) { StopPlayer(); state.Text = Lang.Get("Dahili VLC oynatıcı başlatılamadı."); return; }
+            if (!player.Play(url, video.Handle, live)) { StopPlayer(); state.Text = Lang.Get("Dahili VLC oynatıcı başlatılamadı."); return; }
             StartTracking(item, start);
             // Starting from the beginning clears the stored position at once instead of waiting
             // for the first sample.

@@ -79,7 +79,7 @@ public class PlaybackTests {
         using (var window = WindowTests.Holding(server)) {
             Reach.Call(window, "Browse", "Film");
             Reach.Wait((Task)Reach.Call(window, "Open", false));
-            var player = Reach.Get<EmbeddedPlayer>(window, "livePlayer");
+            var player = Reach.Get<EmbeddedPlayer>(window, "player");
             Reach.Until(() => player.State == 3 && player.Time > 1500);
             Reach.Call(window, "StopPlayer");
             var saved = Core.Json().Deserialize<Dictionary<string, WatchRecord>>(Core.Read(Reach.Get<string>(window, "historyFile")));
