@@ -191,7 +191,7 @@ static class Core {
   public static string SeriesDescription(Playlist p, Item series) {
     if (series.LocalEpisodes != null) return series.Description;
     // With no Series id, the item is treated as a film and its VOD info is read.
-    var info = (Api(p, series.Series == null ? "get_vod_info&vod_id=" + Esc(series.StreamId) : "get_series_info&series_id=" + Esc(series.Series)) as Dictionary<string, object>);
+    var info = Api(p, series.Series == null ? "get_vod_info&vod_id=" + Esc(series.StreamId) : "get_series_info&series_id=" + Esc(series.Series)) as Dictionary<string, object>;
     return info != null && info.ContainsKey("info") ? Summary(info["info"] as Dictionary<string, object>) : "";
   }
   public static List<Item> Episodes(Playlist p, Item series) {

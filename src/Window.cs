@@ -388,7 +388,7 @@ internal sealed class Window : Form {
         if (value == "blue") color = Color.FromArgb(22, 40, 64);
         else if (value == "plum") color = Color.FromArgb(59, 34, 53);
         else if (value == "image") {
-            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Connect Pro Player", "background.jpg");
+            string file = Path.Combine(Core.dir, "background.jpg");
             // The file is copied into a new Bitmap so Image.FromFile's lock on the file is
             // released right away.
             if (File.Exists(file)) using (var source = Image.FromFile(file)) picture = new Bitmap(source);
@@ -434,7 +434,7 @@ internal sealed class Window : Form {
             box.Controls.Add(ButtonFor("Kaydet", delegate {
                 try {
                     if (themes.SelectedIndex == 3) {
-                        string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Connect Pro Player", "background.jpg");
+                        string target = Path.Combine(Core.dir, "background.jpg");
                         if (imagePath != null) {
                             Directory.CreateDirectory(Path.GetDirectoryName(target));
                             // The picture is re-encoded as JPEG under a fixed name, whatever its
@@ -963,10 +963,8 @@ internal sealed class Window : Form {
                 // it.
                 if (busy) return;
                 try {
-                    Playlist entry;
-                    if (!m3u) entry = Core.XtreamInput(name.Text, url.Text, user.Text, secret.Text);
-                    else { entry = new Playlist { Type = "m3u", Label = name.Text.Trim(), Url = Core.Http(url.Text.Trim()).AbsoluteUri }; }
-                    added = entry;
+                    if (!m3u) added = Core.XtreamInput(name.Text, url.Text, user.Text, secret.Text);
+                    else { added = new Playlist { Type = "m3u", Label = name.Text.Trim(), Url = Core.Http(url.Text.Trim()).AbsoluteUri }; }
                     string protection = newM3u ? user.Text : null;
                     // The protection password must match its repeat and be 10–72 UTF-8 bytes, e.g.
                     // ten ASCII letters is 10 bytes, while "ü" counts as 2.
@@ -975,8 +973,8 @@ internal sealed class Window : Form {
                     // An unnamed M3U list is named after its host.
                     if (m3u && added.Label == "") added.Label = Core.Http(added.Url).Host;
                     busy = true; box.Enabled = false; message.Text = Lang.Get("Playliste bağlanılıyor…");
-                    var result = await Task.Run(delegate { return editing == null ? Core.AddPlaylist(added, protection) : Core.EditPlaylist(editing, added); });
-                    saved = result; busy = false; dialog.DialogResult = DialogResult.OK;
+                    saved = await Task.Run(delegate { return editing == null ? Core.AddPlaylist(added, protection) : Core.EditPlaylist(editing, added); });
+                    busy = false; dialog.DialogResult = DialogResult.OK;
                 } catch (Exception ex) { message.Text = Error(ex); }
                 finally { busy = false; box.Enabled = true; }
             });
@@ -1296,7 +1294,7 @@ internal sealed class Window : Form {
     /// The build number is the third component of the assembly version.
     /// </summary>
     static int CurrentBuild { get { return Assembly.GetExecutingAssembly().GetName().Version.Build; } }
-    static string UpdateFolder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Connect Pro Player", "Updates"); } }
+    static string UpdateFolder { get { return Path.Combine(Core.dir, "Updates"); } }
     /// <summary>
     /// Any language other than Turkish or English gets the German text.
     /// </summary>
