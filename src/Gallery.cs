@@ -8,7 +8,6 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class Gallery : Control {
     const int Gap = 10;
-    static readonly Color TileColor = Color.FromArgb(36, 29, 39), Accent = Color.FromArgb(116, 50, 78);
     readonly VScrollBar bar = new VScrollBar { Dock = DockStyle.Right };
     List<Item> items = new List<Item>();
     bool live;
@@ -113,7 +112,7 @@ internal sealed class Gallery : Control {
             Rectangle tile = TileBounds(i);
             if (tile.Top > ClientSize.Height) break;
             Item item = items[i];
-            using (var back = new SolidBrush(i == selected ? Accent : TileColor)) g.FillRectangle(back, tile);
+            using (var back = new SolidBrush(i == selected ? Window.Accent : Window.PanelColor)) g.FillRectangle(back, tile);
             // Live tiles put the picture on the left, posters above the name.
             Rectangle picture = live ? new Rectangle(tile.X + 6, tile.Y + 6, 84, tile.Height - 12) : new Rectangle(tile.X + 4, tile.Y + 4, tile.Width - 8, tile.Width * 3 / 2 - 8);
             Rectangle name = live ? new Rectangle(picture.Right + 6, tile.Y, tile.Right - picture.Right - 10, tile.Height) : new Rectangle(tile.X + 4, picture.Bottom, tile.Width - 8, tile.Bottom - picture.Bottom);

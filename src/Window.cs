@@ -21,8 +21,8 @@ using System.Windows.Forms;
 /// </summary>
 internal sealed class Window : Form {
     static readonly Color Ink = Color.FromArgb(16, 16, 18);
-    static readonly Color PanelColor = Color.FromArgb(36, 29, 39);
-    static readonly Color Accent = Color.FromArgb(116, 50, 78);
+    internal static readonly Color PanelColor = Color.FromArgb(36, 29, 39);
+    internal static readonly Color Accent = Color.FromArgb(116, 50, 78);
     static string T(string s) { return Lang.Get(s); }
     readonly Label synopsis = new Label();
     readonly Button lockButton = ButtonFor("", null);
