@@ -120,7 +120,7 @@ public class WindowTests {
             });
             Reach.Call(window, "Settings");
             Assert.Equal("en", Core.Read("language"));
-            Assert.True((bool)typeof(Window).GetField("reopen", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null));
+            Assert.True(Reach.Get<bool>(window, "reopen"));
             Lang.Set("de");
         }
     }
